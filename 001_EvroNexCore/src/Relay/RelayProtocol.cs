@@ -190,3 +190,9 @@ public static partial class RelayProtocol
 
 /// <summary>Toplu durum sorgusunda bir ID'nin çevrimiçi bilgisi.</summary>
 public sealed record RelayDurumInfo(string Id, bool Cevrimici);
+
+/// <summary>
+/// Ajan kontrol bağlantısındaki JSON mesajı (ping, pong, istek, sonuc); null alanlar yazılmaz.
+/// </summary>
+public sealed record RelayControlMsg(string Tip, string? Oturum, string? ViewerIp, string? Musteri,
+                                     string? Viewer, string? Erisim, string? Yontem, bool? Basarili);
