@@ -44,8 +44,8 @@ internal sealed class ConsentForm : Form
         // Any access level not listed falls back to the view-only wording.
         var what = init.Access switch
         {
-            AccessLevel.RemoteControl => "ekranınızı görüntülemek ve kontrol etmek",
-            AccessLevel.DesktopWithFiles => "dosyalarınıza erişmek",
+            AccessLevel.Control => "ekranınızı görüntülemek ve kontrol etmek",
+            AccessLevel.FileTransfer => "dosyalarınıza erişmek",
             _ => "ekranınızı görüntülemek",
         };
 
