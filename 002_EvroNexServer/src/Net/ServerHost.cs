@@ -73,7 +73,8 @@ internal sealed class ServerHost : IAsyncDisposable
                 RxcLog.Warn($"Bağlantı kabul edilemedi: {ex.SocketErrorCode}");
                 continue;
             }
-            var remote = (IPEndPoint)client.Client.RemoteEndPoint!;
+            var tcpRemote = (IPEndPoint)client.Client.RemoteEndPoint!;
+            var remote = new IPEndPoint(NetGuard.Normalize(tcpRemote.Address), tcpRemote.Port);
             if (!NetGuard.IsAllowed(remote.Address, _allow))
             {
                 RxcLog.Warn($"İzin verilmeyen adres reddedildi: {remote}");
