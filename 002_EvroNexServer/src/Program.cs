@@ -22,6 +22,7 @@ internal static class Program
     [STAThread]
     private static int Main(string[] args)
     {
+        ApplicationConfiguration.Initialize();
         if (args is ["--agent", var pipe])
         {
             return AgentProgram.Run(pipe);
@@ -39,7 +40,6 @@ internal static class Program
         string dataDir = ServerPaths.PortableDataDir;
         string logDir = ServerPaths.LogDir(dataDir);
         RxcLog.Init(logDir, "portable");
-        ApplicationConfiguration.Initialize();
 
         ServerSettings settings = ServerSettings.Load(dataDir);
         if (settings.Credential == null)
