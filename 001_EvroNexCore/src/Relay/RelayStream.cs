@@ -49,8 +49,9 @@ public sealed class RelayStream(ClientWebSocket ws) : Stream
         {
             try
             {
+                using var timeout = new CancellationTokenSource(2000);
                 if (ws.State is WebSocketState.Open or WebSocketState.CloseReceived)
-                    ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, new CancellationTokenSource(2000).Token).Wait(2000);
+                    ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, timeout.Token).Wait(2000);
             }
             catch { }
             ws.Dispose();

@@ -11,8 +11,7 @@ public static class Fingerprint
     /// <summary>Menüde gösterilecek kısa baş: "AB12 CD34 EF56 7890".</summary>
     public static string Short(string fingerprint)
     {
-        var fp = fingerprint.Replace(":", "").ToUpperInvariant();
-        fp = fp[..Math.Min(16, fp.Length)];
-        return string.Join(' ', fp.Chunk(4).Select(c => new string(c)));
+        var head = fingerprint[..Math.Min(16, fingerprint.Length)];
+        return string.Join(' ', head.Chunk(4).Select(c => new string(c)));
     }
 }
