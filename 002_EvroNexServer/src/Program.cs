@@ -77,7 +77,7 @@ internal static class Program
     {
         try
         {
-            var responder = new DiscoveryResponder(IPAddress.Any, settings.DiscoveryPort, settings.AllowNetworks(),
+            var responder = new DiscoveryResponder(IPAddress.Any, settings.DiscoveryPort, host.AllowList,
                 () => new DiscoveryPacket.Info(settings.MachineId, Environment.MachineName, host.Port,
                                                Rxc.ProtocolVersion.ToString(), host.Fingerprint));
             responder.Start();

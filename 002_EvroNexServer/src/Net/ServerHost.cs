@@ -26,7 +26,6 @@ internal sealed class ServerHost : IAsyncDisposable
     private readonly ServerSettings _settings;
     private readonly X509Certificate2 _cert;
     private readonly Func<Stream, SessionInitMsg, CancellationToken, Task> _runSession;
-    private readonly IReadOnlyList<IPNetwork> _allow;
     private readonly AuthGuard _guard = new();
     private readonly TcpListener _listener;
     private readonly CancellationTokenSource _cts = new();
@@ -38,10 +37,13 @@ internal sealed class ServerHost : IAsyncDisposable
         _settings = settings;
         _cert = cert;
         _runSession = runSession;
-        _allow = settings.AllowNetworks();
+        AllowList = settings.AllowNetworks();
         Fingerprint = Core.Security.Fingerprint.Of(cert);
         _listener = TcpListener.Create(settings.Port);
     }
+
+    /// <summary>Ayarlardaki izin listesi, bir kez okunur; LAN taraması da bunu kullanır.</summary>
+    public IReadOnlyList<IPNetwork> AllowList { get; }
 
     public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
@@ -75,7 +77,7 @@ internal sealed class ServerHost : IAsyncDisposable
             }
             var tcpRemote = (IPEndPoint)client.Client.RemoteEndPoint!;
             var remote = new IPEndPoint(NetGuard.Normalize(tcpRemote.Address), tcpRemote.Port);
-            if (!NetGuard.IsAllowed(remote.Address, _allow))
+            if (!NetGuard.IsAllowed(remote.Address, AllowList))
             {
                 RxcLog.Warn($"İzin verilmeyen adres reddedildi: {remote}");
                 client.Dispose();
