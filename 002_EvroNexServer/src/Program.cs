@@ -23,9 +23,9 @@ internal static class Program
     private static int Main(string[] args)
     {
         ApplicationConfiguration.Initialize();
-        if (args is ["--agent", var pipe])
+        if (args is ["--agent", ..])
         {
-            return AgentProgram.Run(pipe);
+            return AgentProgram.Run(args.Length > 1 ? args[1] : null!);
         }
         if (args is ["--service"])
         {
