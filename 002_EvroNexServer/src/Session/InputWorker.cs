@@ -222,9 +222,9 @@ internal sealed class InputWorker : IDisposable
     public void Dispose()
     {
         _queue.CompleteAdding();
-        // The wait is capped at 2 s so Dispose cannot hang on a stuck SendInput.
-        if (_thread.IsAlive) _thread.Join(2000);
-        _queue.Dispose();
+        // The wait is capped at 2 s so Dispose cannot hang on a stuck SendInput. A thread still
+        // running after that keeps using the queue, so it is disposed only once the thread ended.
+        if (!_thread.IsAlive || _thread.Join(2000)) _queue.Dispose();
     }
 
     enum Kind : byte { Mouse, Key, Sas }

@@ -146,8 +146,9 @@ internal sealed class ConsentForm : Form
         decline.Click += (_, _) => Finish(false);
 
         // Spreads the optional body controls first, so the relay notice and warning appear only
-        // when they were added above.
-        Controls.AddRange([.. body, _bar, _countdown, allow, decline, header]);
+        // when they were added above. Reddet comes before İzin ver in the tab order, so focus that
+        // reaches the buttons lands on the rejection first.
+        Controls.AddRange([.. body, _bar, _countdown, decline, allow, header]);
         AcceptButton = null;       // "Accept" is not an Enter-first, must be a conscious action
         CancelButton = decline;    // Esc = rejection (safer)
 
