@@ -224,7 +224,7 @@ internal sealed class InputWorker : IDisposable
         _queue.CompleteAdding();
         // The wait is capped at 2 s so Dispose cannot hang on a stuck SendInput. A thread still
         // running after that keeps using the queue, so it is disposed only once the thread ended.
-        if (!_thread.IsAlive || _thread.Join(2000)) _queue.Dispose();
+        if (_thread.Join(2000)) _queue.Dispose();
     }
 
     enum Kind : byte { Mouse, Key, Sas }
