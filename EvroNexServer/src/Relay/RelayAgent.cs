@@ -78,7 +78,7 @@ internal sealed class RelayAgent : IAsyncDisposable
             using var ws = RelayClient.OlusturAjan(_id, _anahtar, _ad);
             try
             {
-                await RelayClient.BaglanAsync(ws, _relayUrl, "/v2/agent", ct).ConfigureAwait(false);
+                await RelayClient.BaglanAsync(ws, _relayUrl, RelayProtocol.AgentPath, ct).ConfigureAwait(false);
                 bekleme = 1;
                 Ayarla(RelayDurum.Hazir, null);
                 RxcLog.Info($"XDesk relay'e bağlandı: {_relayUrl} (ID {_id})");
@@ -153,13 +153,13 @@ internal sealed class RelayAgent : IAsyncDisposable
         _kontrol = ws;
         Task ping = Task.Run(async () =>
         {
-            var pingMsg = new RelayControlMsg("ping", null, null, null, null, null, null, null);
+            var pingMsg = new RelayControlMsg(RelayProtocol.TipPing, null, null, null, null, null, null, null);
             try
             {
                 while (!bag.IsCancellationRequested)
                 {
                     await KontrolGonderAsync(ws, pingMsg, bag.Token).ConfigureAwait(false);
-                    await Task.Delay(TimeSpan.FromSeconds(25), bag.Token).ConfigureAwait(false);
+                    await Task.Delay(TimeSpan.FromSeconds(RelayProtocol.AgentPingSaniye), bag.Token).ConfigureAwait(false);
                     // A ping goes out every 25 s; with no pong for more than 75 s (three
                     // intervals), the socket is aborted, which ends the receive loop below.
                     if (Environment.TickCount64 - Interlocked.Read(ref sonPong) > 75000L)
@@ -174,7 +174,7 @@ internal sealed class RelayAgent : IAsyncDisposable
                 // sessiz çık
             }
         });
-        byte[] buf = new byte[4096];
+        byte[] buf = new byte[RelayProtocol.MaxKontrolMesaji];
         try
         {
             while (ws.State == WebSocketState.Open)
@@ -211,11 +211,11 @@ internal sealed class RelayAgent : IAsyncDisposable
                 {
                     continue;
                 }
-                if (m?.Tip == "pong")
+                if (m?.Tip == RelayProtocol.TipPong)
                 {
                     Interlocked.Exchange(ref sonPong, Environment.TickCount64);
                 }
-                else if (m?.Tip == "istek" && RelayProtocol.IsValidOturum(m.Oturum))
+                else if (m?.Tip == RelayProtocol.TipIstek && RelayProtocol.IsValidOturum(m.Oturum))
                 {
                     // Each request opens its own data connection in the background so reading
                     // continues. It uses the agent's token, not the per-connection one, so open
@@ -287,7 +287,7 @@ internal sealed class RelayAgent : IAsyncDisposable
         }
 
         var msg = new RelayControlMsg(
-            "sonuc",
+            RelayProtocol.TipSonuc,
             oturum,
             null,
             null,
@@ -317,7 +317,7 @@ internal sealed class RelayAgent : IAsyncDisposable
         {
             // The session value passed RelayProtocol.IsValidOturum before this task was started,
             // and it goes into the query string as is.
-            await RelayClient.BaglanAsync(ws, _relayUrl, $"/v2/agent/veri?oturum={oturum}", ct).ConfigureAwait(false);
+            await RelayClient.BaglanAsync(ws, _relayUrl, $"{RelayProtocol.AgentDataPath}?{RelayProtocol.OturumQuery}={oturum}", ct).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is RelayException or OperationCanceledException)
         {
