@@ -99,7 +99,7 @@ public static class RelayClient
         {
             // HttpStatusCode is 0 when no HTTP response arrived, and 0 maps to the "unreachable"
             // message.
-            var status = (HttpStatusCode)ws.HttpStatusCode;
+            var status = ws.HttpStatusCode;
             throw new RelayException((int)status, HataMesaji((int)status), ex);
         }
         catch (OperationCanceledException ex) when (!ct.IsCancellationRequested)

@@ -81,7 +81,7 @@ internal sealed class DiscoveryResponder : IDisposable
                 byte[]? reply = DiscoveryPacket.CreateReply(nonce, _info());
                 if (reply != null)
                 {
-                    _ = await _socket.SendToAsync(reply, SocketFlags.None, remote, ct);
+                    await _socket.SendToAsync(reply, SocketFlags.None, remote, ct);
                 }
             }
             catch (OperationCanceledException)

@@ -329,9 +329,9 @@ internal sealed class RelayAgent : IAsyncDisposable
 
         // A missing or unparsable viewer IP becomes IPAddress.None.
         IPAddress viewer = IPAddress.TryParse(viewerIp, out IPAddress? parsed) ? parsed : IPAddress.None;
-        string? isim = RelayProtocol.CleanName(musteri, "");
+        string isim = RelayProtocol.CleanName(musteri, "");
         // A name that cleans to empty is treated as no name.
-        string? musteriTemiz = isim?.Length > 0 ? isim : null;
+        string? musteriTemiz = isim.Length > 0 ? isim : null;
         await _host.HandleRelayAsync(new RelayStream(ws), viewer, musteriTemiz, ct, s => SonucBildir(oturum, s)).ConfigureAwait(false);
     }
 

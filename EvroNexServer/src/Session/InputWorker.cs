@@ -133,8 +133,8 @@ internal sealed class InputWorker : IDisposable
             case MouseAction.Wheel: flags |= MOUSEEVENTF_WHEEL; data = (uint)m.Data; break;
             case MouseAction.HWheel: flags |= MOUSEEVENTF_HWHEEL; data = (uint)m.Data; break;
             // Yan düğmeler Data: 1 = X1, 2 = X2
-            case MouseAction.XDown: flags |= MOUSEEVENTF_XDOWN; data = (uint)(m.Data == 2 ? XBUTTON2 : XBUTTON1); break;
-            case MouseAction.XUp: flags |= MOUSEEVENTF_XUP; data = (uint)(m.Data == 2 ? XBUTTON2 : XBUTTON1); break;
+            case MouseAction.XDown: flags |= MOUSEEVENTF_XDOWN; data = m.Data == 2 ? XBUTTON2 : XBUTTON1; break;
+            case MouseAction.XUp: flags |= MOUSEEVENTF_XUP; data = m.Data == 2 ? XBUTTON2 : XBUTTON1; break;
             // Unknown actions produce no input and are not tracked.
             default: return null;
         }

@@ -218,7 +218,7 @@ internal sealed class ScreenGrabber : IDisposable
         // bytes.
         using var ms = new MemoryStream(r.Width * r.Height / 4);
         using var param = new EncoderParameters(1);
-        param.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
+        param.Param[0] = new EncoderParameter(Encoder.Quality, quality);
         bmp.Save(ms, JpegCodec, param);
         return ms.ToArray();
     }
