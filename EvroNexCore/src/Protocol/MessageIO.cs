@@ -1,5 +1,3 @@
-using System.IO;
-
 namespace EvroNex.Core.Protocol;
 
 /// <summary>Akıştan okunan tek mesaj.</summary>

@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using System.Text.Json;
-
 namespace EvroNex.Core.Protocol;
 
 /// <summary>Host tarafindaki tek bir monitor (goruntulenebilir ekran) bilgisi.</summary>

@@ -1,6 +1,3 @@
-using System.Net.Sockets;
-using System.Text.Json;
-
 namespace EvroNex.Core.Protocol;
 
 /// <summary>Viewer->Host: oturum baslat (hedef, mod). Dogrudan (viewerAddress) veya Relay (ViaRelay=true).</summary>

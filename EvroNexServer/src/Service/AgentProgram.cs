@@ -6,7 +6,6 @@ using EvroNex.Core.Protocol;
 using EvroNex.Server.Config;
 using EvroNex.Server.Session;
 using EvroNex.Server.UI;
-using System.Windows.Forms;
 
 namespace EvroNex.Server.Service;
 

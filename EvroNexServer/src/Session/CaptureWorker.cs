@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Drawing;
 using EvroNex.Core;
 using EvroNex.Core.Protocol;
 

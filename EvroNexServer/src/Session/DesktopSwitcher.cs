@@ -1,4 +1,3 @@
-using EvroNex.Core;
 using EvroNex.Server.Native;
 
 namespace EvroNex.Server.Session;

@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
-using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
 using EvroNex.Core;
 using EvroNex.Core.Protocol;
-using EvroNex.Server.Native;
 using static EvroNex.Server.Native.Win32;
 
 namespace EvroNex.Server.Session;

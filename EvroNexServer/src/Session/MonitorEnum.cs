@@ -1,7 +1,5 @@
-using System.Drawing;
 using System.Runtime.InteropServices;
 using EvroNex.Core.Protocol;
-using EvroNex.Server.Native;
 using static EvroNex.Server.Native.Win32;
 
 namespace EvroNex.Server.Session;

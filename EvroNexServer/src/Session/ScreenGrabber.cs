@@ -1,6 +1,4 @@
-using System.Drawing;
 using System.Drawing.Imaging;
-using EvroNex.Server.Native;
 using static EvroNex.Server.Native.Win32;
 
 namespace EvroNex.Server.Session;

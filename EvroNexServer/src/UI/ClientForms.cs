@@ -1,7 +1,6 @@
 using EvroNex.Core.Protocol;
 using EvroNex.Core.Security;
 using EvroNex.Core.UI;
-using EvroNex.Server.Net;
 using static EvroNex.Core.UI.XForms;
 
 namespace EvroNex.Server.UI;
