@@ -24,16 +24,16 @@ internal static partial class AgentProgram
         }
         RxcLog.Init(ServerPaths.LogDir(ServerPaths.ServiceDataDir), "agent");
 
-        bool elevated;
+        bool isSystem;
         using (var identity = WindowsIdentity.GetCurrent())
         {
-            elevated = identity.IsSystem;
+            isSystem = identity.IsSystem;
         }
 
         // When this process runs as SYSTEM, CurrentUserOnly limits the connection to a pipe owned
         // by the same account.
         var options = PipeOptions.Asynchronous;
-        if (elevated)
+        if (isSystem)
         {
             options |= PipeOptions.CurrentUserOnly;
         }
@@ -43,7 +43,7 @@ internal static partial class AgentProgram
             pipe.Connect(10000);
             // Otherwise the pipe's owner must be LocalSystem, so a pipe created by any other
             // account is refused with exit code 3.
-            if (!elevated)
+            if (!isSystem)
             {
                 SecurityIdentifier? owner = pipe.GetAccessControl().GetOwner(typeof(SecurityIdentifier)) as SecurityIdentifier;
                 if (owner == null || !owner.IsWellKnown(WellKnownSidType.LocalSystemSid))
@@ -65,7 +65,7 @@ internal static partial class AgentProgram
         }
         SessionInitMsg init = msg.Json<SessionInitMsg>();
         // File transfer is refused when this process itself runs as SYSTEM.
-        if (init.Access == AccessLevel.FileTransfer && elevated)
+        if (init.Access == AccessLevel.FileTransfer && isSystem)
         {
             return 4;
         }

@@ -132,15 +132,15 @@ internal sealed class ScreenGrabber : IDisposable
         int columns = (width + Tile - 1) / Tile;
         int rows = (height + Tile - 1) / Tile;
         var rowDirty = new bool[columns];
-        var blockIndex = new Dictionary<(int X, int W), int>();
-        var blockIndexUp = new Dictionary<(int X, int W), int>();
+        var aboveBlocks = new Dictionary<(int X, int W), int>();
+        var rowBlocks = new Dictionary<(int X, int W), int>();
         for (int r = 0; r < rows; r++)
         {
             int y = r * Tile, tileHeight = Math.Min(Tile, height - y);
             for (int c = 0; c < columns; c++)
                 rowDirty[c] = TileDirty(c * Tile, y, Math.Min(Tile, width - c * Tile), tileHeight);
 
-            blockIndexUp.Clear();
+            rowBlocks.Clear();
             for (int start = 0; start < columns;)
             {
                 if (!rowDirty[start]) { start++; continue; }
@@ -150,20 +150,20 @@ internal sealed class ScreenGrabber : IDisposable
                 // right edge.
                 int x = run * Tile, w = Math.Min(start * Tile, width) - x;
                 // Üst satırdaki aynı konum ve genişlikteki dikdörtgeni aşağı doğru uzatıyoruz
-                if (blockIndex.TryGetValue((x, w), out int upIndex) && rects[upIndex].Height + tileHeight <= MaxRegionHeight)
+                if (aboveBlocks.TryGetValue((x, w), out int upIndex) && rects[upIndex].Height + tileHeight <= MaxRegionHeight)
                 {
                     var grow = rects[upIndex];
                     grow.Height += tileHeight;
                     rects[upIndex] = grow;
-                    blockIndexUp[(x, w)] = upIndex;
+                    rowBlocks[(x, w)] = upIndex;
                 }
                 else
                 {
                     rects.Add(new Rectangle(x, y, w, tileHeight));
-                    blockIndexUp[(x, w)] = rects.Count - 1;
+                    rowBlocks[(x, w)] = rects.Count - 1;
                 }
             }
-            (blockIndex, blockIndexUp) = (blockIndexUp, blockIndex);
+            (aboveBlocks, rowBlocks) = (rowBlocks, aboveBlocks);
         }
         return rects;
     }

@@ -91,7 +91,7 @@ internal sealed class ConsentForm : Form
             AutoEllipsis = true,
             UseMnemonic = false,
         };
-        var what2 = new Label
+        var question = new Label
         {
             Text = $"Bu bilgisayara bağlanıp {what} istiyor. İzin veriyor musunuz?",
             Font = XTheme.Font(10f),
@@ -100,7 +100,7 @@ internal sealed class ConsentForm : Form
             Size = new Size(472, 44),
             UseMnemonic = false,
         };
-        body.AddRange([fromLabel, who, what2]);
+        body.AddRange([fromLabel, who, question]);
         y += 100;
 
         if (init.ViaRelay)
